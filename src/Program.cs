@@ -66,6 +66,7 @@ namespace ConsoleApplication1
                         Programmerfound = true;
                         break;
                     }
+                    myport.Close();
                 }
                 catch (Exception ex)
                 {
@@ -136,10 +137,13 @@ namespace ConsoleApplication1
                         // as the characters "1024n" right after the command byte.
                         myport.Write(i + "n");
                         int nBytes = 512;
+                        // The wait ends after ReadTimeout. Read then takes what has arrived, or throws a
+                        // TimeoutException when nothing has.
+                        int waitStart = Environment.TickCount;
                         do
                         {
                             Thread.Sleep(1);
-                        } while (myport.BytesToRead < 512);
+                        } while (myport.BytesToRead < 512 && Environment.TickCount - waitStart < myport.ReadTimeout);
                         myport.Read(rom, i, nBytes);
                     }
                     myport.Write(startRead, 0, 1);
@@ -157,10 +161,11 @@ namespace ConsoleApplication1
                             // "<decimal>n" text form.
                             myport.Write(r10 + "n");
                             int nBytes = 512;
+                            int waitStart = Environment.TickCount;
                             do
                             {
                                 Thread.Sleep(1);
-                            } while (myport.BytesToRead < 512);
+                            } while (myport.BytesToRead < 512 && Environment.TickCount - waitStart < myport.ReadTimeout);
                             myport.Read(rom2, i11 + i10, nBytes);
 
                         }
@@ -288,6 +293,7 @@ namespace ConsoleApplication1
                             catch(TimeoutException ex)
                             {
                                 haltProgram = true;
+                                Console.WriteLine("FAIL!");
                                 myport.Close();
                                 
                             }
@@ -309,10 +315,11 @@ namespace ConsoleApplication1
                                 myport.Write(setPrg1, 0, 1);
                                 myport.Write(i + "n");
                                 int nBytes = 512;
+                                int waitStart = Environment.TickCount;
                                 do
                                 {
                                     Thread.Sleep(1);
-                                } while (myport.BytesToRead < 512);
+                                } while (myport.BytesToRead < 512 && Environment.TickCount - waitStart < myport.ReadTimeout);
                                 myport.Read(rom, i, nBytes);
 
                             }
@@ -345,10 +352,11 @@ namespace ConsoleApplication1
                                     myport.Write(i11 + "n");
                                     myport.Write(r10 + "n");
                                     int nBytes = 512;
+                                    int waitStart = Environment.TickCount;
                                     do
                                     {
                                         Thread.Sleep(1);
-                                    } while (myport.BytesToRead < 512);
+                                    } while (myport.BytesToRead < 512 && Environment.TickCount - waitStart < myport.ReadTimeout);
                                     myport.Read(rom2, i11 + i10, nBytes);
 
                                 }
