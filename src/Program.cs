@@ -26,11 +26,11 @@ namespace ConsoleApplication1
 
             byte[] getid = { 0x00 };
             byte[] startRead = { 0x05 };
-            byte[] setSetting1 = { 0x64 };
-            byte[] setSetting41 = { 0x45 };
-            byte[] setSetting46 = { 0x46 };
-            byte[] setPrg1 = { 0x66 };
-            byte[] setPrg2 = { 0x67 };
+            byte[] getFlashId = { 0x64 };
+            byte[] eraseFlash = { 0x45 };
+            byte[] writeFlash = { 0x46 };
+            byte[] readPrgBlock = { 0x66 };
+            byte[] readChrBlock = { 0x67 };
 
             Console.WriteLine("");
             Console.WriteLine("");
@@ -132,7 +132,7 @@ namespace ConsoleApplication1
                     Thread.Sleep(300);
                     for (int i = 0; i < 32768; i = i + 512)
                     {
-                        myport.Write(setPrg1, 0, 1);
+                        myport.Write(readPrgBlock, 0, 1);
                         // The offset goes out as decimal text ended by 'n', so offset 1024 is sent
                         // as the characters "1024n" right after the command byte.
                         myport.Write(i + "n");
@@ -155,7 +155,7 @@ namespace ConsoleApplication1
                     {
                         for (int i11 = 0; i11 < 8192; i11 = i11 + 512)
                         {
-                            myport.Write(setPrg2, 0, 1);
+                            myport.Write(readChrBlock, 0, 1);
                             myport.Write(i11 + "n");
                             // For CHR reads the bank number is sent after the offset, in the same
                             // "<decimal>n" text form.
@@ -221,7 +221,7 @@ namespace ConsoleApplication1
                     Array.ConstrainedCopy(gameToWrite, 32784, chr, 0, 8192);
 
 
-                    myport.Write(setSetting1, 0, 1);
+                    myport.Write(getFlashId, 0, 1);
                     Thread.Sleep(300);
                     var id = myport.ReadByte();
                     Console.Write("ID Flash...");
@@ -249,7 +249,7 @@ namespace ConsoleApplication1
                         {
                             Console.Write("Erasing...");
                             myport.Write(startRead, 0, 1);
-                            myport.Write(setSetting41, 0, 1);
+                            myport.Write(eraseFlash, 0, 1);
                             // ReadChar returns the reply as an int, and a reply of 1 means the
                             // erase succeeded. If nothing arrives within ReadTimeout (2000 ms), a
                             // TimeoutException is thrown here.
@@ -281,7 +281,7 @@ namespace ConsoleApplication1
                                 // The command byte has to be followed directly by the PRG bytes
                                 // and then the CHR bytes, in that order, as one continuous stream.
                                 myport.DiscardOutBuffer();
-                                myport.Write(setSetting46, 0, 1);
+                                myport.Write(writeFlash, 0, 1);
                                 Console.Write("PRG... ");
                                 // Sending 40 KB in these writes depends on the 30 s WriteTimeout
                                 // set once the programmer was found.
@@ -312,7 +312,7 @@ namespace ConsoleApplication1
                             Thread.Sleep(300);
                             for (int i = 0; i < 32768; i = i + 512)
                             {
-                                myport.Write(setPrg1, 0, 1);
+                                myport.Write(readPrgBlock, 0, 1);
                                 myport.Write(i + "n");
                                 int nBytes = 512;
                                 int waitStart = Environment.TickCount;
@@ -348,7 +348,7 @@ namespace ConsoleApplication1
                             {
                                 for (int i11 = 0; i11 < 8192; i11 = i11 + 512)
                                 {
-                                    myport.Write(setPrg2, 0, 1);
+                                    myport.Write(readChrBlock, 0, 1);
                                     myport.Write(i11 + "n");
                                     myport.Write(r10 + "n");
                                     int nBytes = 512;
