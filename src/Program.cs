@@ -22,7 +22,7 @@ namespace ConsoleApplication1
         static void Main(string[] args)
         {
             bool haltProgram = false;
-            bool programmerIdentifiedAndClosed = false;
+            bool programmerMissing = false;
 
             byte[] getid = { 0x00 };
             byte[] startRead = { 0x05 };
@@ -89,9 +89,7 @@ namespace ConsoleApplication1
             {
                 Console.WriteLine("No Programmer found!");
                 haltProgram = true;
-                // This flag is set only when no programmer was found, and it skips all command
-                // handling.
-                programmerIdentifiedAndClosed = true;
+                programmerMissing = true;
             }
 
 
@@ -104,7 +102,7 @@ namespace ConsoleApplication1
                 myport.DiscardOutBuffer();
             }
 
-            if (!programmerIdentifiedAndClosed)
+            if (!programmerMissing)
             {
                 if (args.Length < 2)
                 {
@@ -326,19 +324,16 @@ namespace ConsoleApplication1
 
                             Array.ConstrainedCopy(rom, 0, readBackPrg, 0, rom.Length);
 
-                            bool prgDone = readBackPrg.SequenceEqual(prg);
-                            bool prgError;
-                            bool chrError;
-                            // prgError is true when PRG matched, despite its name. The failure
-                            // report below depends on this meaning.
-                            if (prgDone)
+                            bool prgOk;
+                            bool chrOk;
+                            if (readBackPrg.SequenceEqual(prg))
                             {
-                                prgError = true;
+                                prgOk = true;
                             }
                             else
                             {
                                 haltProgram = true;
-                                prgError = false;
+                                prgOk = false;
                             }
 
                             myport.Write(startRead, 0, 1);
@@ -367,22 +362,20 @@ namespace ConsoleApplication1
 
                             if (readBackChr.SequenceEqual(chr))
                             {
-                                // chrError is likewise true when CHR matched.
-                                chrError = true;
+                                chrOk = true;
                             }
                             else
                             {
                                 haltProgram = true;
-                                chrError = false;
+                                chrOk = false;
                             }
 
 
                             if (haltProgram)
                             {
-                                // chrError false with prgError true means only CHR differed. The
-                                // next branch covers a PRG-only mismatch, and the final else
-                                // covers both.
-                                if (!chrError && prgError)
+                                // Only CHR differed. The next branch covers a PRG-only mismatch,
+                                // and the final else covers both.
+                                if (!chrOk && prgOk)
                                 {
                                     Console.WriteLine("CHR FAILED!");
                                     Console.WriteLine("");
@@ -393,7 +386,7 @@ namespace ConsoleApplication1
                                     myport.Close();
                                     return;
                                 }
-                                else if (!prgError && chrError)
+                                else if (!prgOk && chrOk)
                                 {
                                     Console.WriteLine("PRG FAILED!");
                                     Console.WriteLine("");
