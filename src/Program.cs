@@ -123,8 +123,8 @@ namespace ConsoleApplication1
                     byte[] romReadBackNoHeader = new byte[(gameToVerify.Length - 16)];
                     myport.Write(startRead, 0, 1);
                     Console.Write("Verifying...");
-                    byte[] rom = new byte[32768];
-                    byte[] rom2 = new byte[8192];
+                    byte[] readBackPrg = new byte[32768];
+                    byte[] readBackChr = new byte[8192];
 
                     myport.Write(startRead, 0, 1);
                     Thread.Sleep(300);
@@ -142,37 +142,37 @@ namespace ConsoleApplication1
                         {
                             Thread.Sleep(1);
                         } while (myport.BytesToRead < 512 && Environment.TickCount - waitStart < myport.ReadTimeout);
-                        myport.Read(rom, i, nBytes);
+                        myport.Read(readBackPrg, i, nBytes);
                     }
                     myport.Write(startRead, 0, 1);
                     Thread.Sleep(300);
-                    int r10 = 0;
-                    // The outer loop runs only once because the step equals the limit, so i10 is
-                    // always 0 and r10 is 0 for every CHR request.
-                    for (int i10 = 0; i10 < 8192; i10 = i10 + 8192)
+                    int chrBank = 0;
+                    // The outer loop runs only once because the step equals the limit, so bankStart is
+                    // always 0 and chrBank is 0 for every CHR request.
+                    for (int bankStart = 0; bankStart < 8192; bankStart = bankStart + 8192)
                     {
-                        for (int i11 = 0; i11 < 8192; i11 = i11 + 512)
+                        for (int offset = 0; offset < 8192; offset = offset + 512)
                         {
                             myport.Write(readChrBlock, 0, 1);
-                            myport.Write(i11 + "n");
+                            myport.Write(offset + "n");
                             // For CHR reads the bank number is sent after the offset, in the same
                             // "<decimal>n" text form.
-                            myport.Write(r10 + "n");
+                            myport.Write(chrBank + "n");
                             int nBytes = 512;
                             int waitStart = Environment.TickCount;
                             do
                             {
                                 Thread.Sleep(1);
                             } while (myport.BytesToRead < 512 && Environment.TickCount - waitStart < myport.ReadTimeout);
-                            myport.Read(rom2, i11 + i10, nBytes);
+                            myport.Read(readBackChr, offset + bankStart, nBytes);
 
                         }
-                        r10++;
+                        chrBank++;
                     }
                     // PRG read-back fills bytes 0..32767 and CHR fills 32768..40959, which mirrors
                     // the image layout once the header is removed.
-                    Array.ConstrainedCopy(rom, 0, romReadBackNoHeader, 0, rom.Length);
-                    Array.ConstrainedCopy(rom2, 0, romReadBackNoHeader, 32768, rom2.Length);
+                    Array.ConstrainedCopy(readBackPrg, 0, romReadBackNoHeader, 0, readBackPrg.Length);
+                    Array.ConstrainedCopy(readBackChr, 0, romReadBackNoHeader, 32768, readBackChr.Length);
                     byte[] gameToVerifyNoHeader = new byte[(gameToVerify.Length - 16)];
 
                     Array.ConstrainedCopy(gameToVerify, 16, gameToVerifyNoHeader, 0, gameToVerifyNoHeader.Length);
@@ -301,9 +301,6 @@ namespace ConsoleApplication1
                         {
                             Console.Write("Verifying...");
 
-                            byte[] rom = new byte[32768];
-                            byte[] rom2 = new byte[8192];
-
                             // The read-start command is sent again before each read-back pass,
                             // followed by a pause before the first block request.
                             myport.Write(startRead, 0, 1);
@@ -318,11 +315,9 @@ namespace ConsoleApplication1
                                 {
                                     Thread.Sleep(1);
                                 } while (myport.BytesToRead < 512 && Environment.TickCount - waitStart < myport.ReadTimeout);
-                                myport.Read(rom, i, nBytes);
+                                myport.Read(readBackPrg, i, nBytes);
 
                             }
-
-                            Array.ConstrainedCopy(rom, 0, readBackPrg, 0, rom.Length);
 
                             bool prgOk;
                             bool chrOk;
@@ -338,27 +333,25 @@ namespace ConsoleApplication1
 
                             myport.Write(startRead, 0, 1);
                             Thread.Sleep(300);
-                            int r10 = 0;
-                            for (int i10 = 0; i10 < 8192; i10 = i10 + 8192)
+                            int chrBank = 0;
+                            for (int bankStart = 0; bankStart < 8192; bankStart = bankStart + 8192)
                             {
-                                for (int i11 = 0; i11 < 8192; i11 = i11 + 512)
+                                for (int offset = 0; offset < 8192; offset = offset + 512)
                                 {
                                     myport.Write(readChrBlock, 0, 1);
-                                    myport.Write(i11 + "n");
-                                    myport.Write(r10 + "n");
+                                    myport.Write(offset + "n");
+                                    myport.Write(chrBank + "n");
                                     int nBytes = 512;
                                     int waitStart = Environment.TickCount;
                                     do
                                     {
                                         Thread.Sleep(1);
                                     } while (myport.BytesToRead < 512 && Environment.TickCount - waitStart < myport.ReadTimeout);
-                                    myport.Read(rom2, i11 + i10, nBytes);
+                                    myport.Read(readBackChr, offset + bankStart, nBytes);
 
                                 }
-                                r10++;
+                                chrBank++;
                             }
-
-                            Array.ConstrainedCopy(rom2, 0, readBackChr, 0, rom2.Length);
 
                             if (readBackChr.SequenceEqual(chr))
                             {
