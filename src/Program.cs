@@ -68,7 +68,7 @@ namespace ConsoleApplication1
                     }
                     myport.Close();
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // The port is closed so the next candidate can be probed. Errors from Close
                     // are ignored so the scan continues.
@@ -77,7 +77,7 @@ namespace ConsoleApplication1
                         myport.Close();
                         Programmerfound = false;
                     }
-                    catch (Exception exx)
+                    catch (Exception)
                     { }
 
                 }
@@ -134,7 +134,6 @@ namespace ConsoleApplication1
                         // The offset goes out as decimal text ended by 'n', so offset 1024 is sent
                         // as the characters "1024n" right after the command byte.
                         myport.Write(i + "n");
-                        int nBytes = 512;
                         // The wait ends after ReadTimeout. Read then takes what has arrived, or throws a
                         // TimeoutException when nothing has.
                         int waitStart = Environment.TickCount;
@@ -142,7 +141,7 @@ namespace ConsoleApplication1
                         {
                             Thread.Sleep(1);
                         } while (myport.BytesToRead < 512 && Environment.TickCount - waitStart < myport.ReadTimeout);
-                        myport.Read(readBackPrg, i, nBytes);
+                        myport.Read(readBackPrg, i, 512);
                     }
                     myport.Write(startRead, 0, 1);
                     Thread.Sleep(300);
@@ -158,13 +157,12 @@ namespace ConsoleApplication1
                             // For CHR reads the bank number is sent after the offset, in the same
                             // "<decimal>n" text form.
                             myport.Write(chrBank + "n");
-                            int nBytes = 512;
                             int waitStart = Environment.TickCount;
                             do
                             {
                                 Thread.Sleep(1);
                             } while (myport.BytesToRead < 512 && Environment.TickCount - waitStart < myport.ReadTimeout);
-                            myport.Read(readBackChr, offset + bankStart, nBytes);
+                            myport.Read(readBackChr, offset + bankStart, 512);
 
                         }
                         chrBank++;
@@ -223,18 +221,18 @@ namespace ConsoleApplication1
                     Thread.Sleep(300);
                     var id = myport.ReadByte();
                     Console.Write("ID Flash...");
-                    string ids = id.ToString("X");
+                    string idHex = id.ToString("X");
                     // The ID byte is compared as uppercase hex with no leading zero ("X" format),
                     // so a reply of 0x20 becomes "20". Any other value stops the write.
-                    if (ids != "B6" && ids != "B5" && ids != "B7" && ids != "D7" && ids != "20" && ids != "A4")
+                    if (idHex != "B6" && idHex != "B5" && idHex != "B7" && idHex != "D7" && idHex != "20" && idHex != "A4")
                     {
                         Console.WriteLine("ID Fail!");
-                        Console.WriteLine(ids);
+                        Console.WriteLine(idHex);
                         haltProgram = true;
                     }
                     else
                     {
-                        Console.WriteLine(ids);
+                        Console.WriteLine(idHex);
                     }
 
 
@@ -288,7 +286,7 @@ namespace ConsoleApplication1
                                 myport.Write(gameToWrite, 32784, 8192);
                                 Console.WriteLine("OK!");
                             }
-                            catch(TimeoutException ex)
+                            catch(TimeoutException)
                             {
                                 haltProgram = true;
                                 Console.WriteLine("FAIL!");
@@ -309,13 +307,12 @@ namespace ConsoleApplication1
                             {
                                 myport.Write(readPrgBlock, 0, 1);
                                 myport.Write(i + "n");
-                                int nBytes = 512;
                                 int waitStart = Environment.TickCount;
                                 do
                                 {
                                     Thread.Sleep(1);
                                 } while (myport.BytesToRead < 512 && Environment.TickCount - waitStart < myport.ReadTimeout);
-                                myport.Read(readBackPrg, i, nBytes);
+                                myport.Read(readBackPrg, i, 512);
 
                             }
 
@@ -341,13 +338,12 @@ namespace ConsoleApplication1
                                     myport.Write(readChrBlock, 0, 1);
                                     myport.Write(offset + "n");
                                     myport.Write(chrBank + "n");
-                                    int nBytes = 512;
                                     int waitStart = Environment.TickCount;
                                     do
                                     {
                                         Thread.Sleep(1);
                                     } while (myport.BytesToRead < 512 && Environment.TickCount - waitStart < myport.ReadTimeout);
-                                    myport.Read(readBackChr, offset + bankStart, nBytes);
+                                    myport.Read(readBackChr, offset + bankStart, 512);
 
                                 }
                                 chrBank++;
